@@ -145,7 +145,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
         /// <summary>
         /// Standard flat button.
         /// </summary>
-        public static Button Button(string text, Brush background, string tooltip = null, double minWidth = 96)
+        public static Button Button(string text, Brush background, string tooltip = null, double width = 96)
         {
             var button = new Button
             {
@@ -156,7 +156,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(12, 5, 12, 5),
                 Margin = new Thickness(0, 0, 8, 0),
-                MinWidth = minWidth,
+                MinWidth = width,
                 MinHeight = 28,
                 FontSize = 12,
                 Cursor = System.Windows.Input.Cursors.Hand,

@@ -400,7 +400,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
         private void AddFollowerColumns(DataGrid grid)
         {
             grid.Columns.Add(Theme.CheckColumn("On", "Enabled", 36, "Arm this follower slot. A slot needs an account and active sizing before anything is copied."));
-            grid.Columns.Add(Theme.ComboColumn("Account", "AccountName", width: 150, tooltip: "The follower account this row controls. Disconnected but configured accounts stay selectable.", optionsBinding: "AccountOptions"));
+            grid.Columns.Add(Theme.ComboColumn("Account", "AccountName", null, null, null, width: 150, tooltip: "The follower account this row controls. Disconnected but configured accounts stay selectable.", itemsSourcePath: "AccountOptions"));
             grid.Columns.Add(Theme.ComboColumn("Copy", "CopyMode", copyModeOptions, "Label", "Value", 86, "All mirrors entries and exits. Exits only follows orders that reduce this account's open position and blocks new entries."));
             grid.Columns.Add(Theme.EditColumn("Symbols", "InstrumentFilter", 108, TextAlignment.Left, "Optional symbol filter. Blank copies every instrument; otherwise use roots or full names, e.g. MNQ, MES or MES JUN26."));
             grid.Columns.Add(Theme.EditColumn("Map", "InstrumentMap", 120, TextAlignment.Left, "Optional instrument conversion for this follower. Example: NQ=MNQ, ES=MES. Expiry month stays with the leader contract. Blank = same instrument."));
@@ -509,7 +509,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
 
             // The controller snapshot is reversed before adding so index 0 holds the newest line,
             // the same order OnStatusAppended keeps by inserting at the front.
-            foreach (var line in TradeCopierController.Instance.GetStatusSnapshot().Reverse())
+            foreach (var line in TradeCopierController.Instance.GetStatusSnapshot().AsEnumerable().Reverse())
                 statusItems.Add(line);
             // Subscribes after the snapshot is copied. A line appended between the two steps is
             // not shown until the next append.

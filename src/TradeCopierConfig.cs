@@ -2,6 +2,14 @@ using System;
 
 namespace NinjaTrader.NinjaScript.AddOns.TorveTia
 {
+	public enum CopyMode { All, ExitsOnly }
+
+	public enum SizingMode { OneToOne, Multiplier, Fixed, BalanceRatio, Off }
+
+	public enum RiskAction { LockEntries, AutoClose }
+
+	public enum BracketMode { Off, AtmTemplate, AtmTicks, MirrorLeaderOnFill }
+
 	public sealed class TradeCopierConfig
 	{
 		public const int MaxFollowerSlots = 20;

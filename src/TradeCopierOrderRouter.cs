@@ -25,6 +25,12 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
 		public string AtmTemplateName { get; set; }
 	}
 
+	public interface ITradeCopierOrderRouter
+	{
+		Order Submit(CopyInstruction instruction, Action<string> log);
+		void Cancel(Account account, Order order, Action<string> log);
+	}
+
 	public sealed class TradeCopierOrderRouter : ITradeCopierOrderRouter
 	{
 		/// <summary>

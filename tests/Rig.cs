@@ -19,6 +19,9 @@ namespace TorveTia.Tests
 	/// </summary>
 	internal sealed class Rig : IDisposable
 	{
+		private static readonly FieldInfo ConfigField =
+			typeof(TradeCopierController).GetField("config", BindingFlags.NonPublic | BindingFlags.Instance);
+
 		public readonly TradeCopierController Controller = new TradeCopierController();
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "torvetia-" + Guid.NewGuid().ToString("N"));
 
@@ -60,7 +63,7 @@ namespace TorveTia.Tests
 			{
 				Enabled = true, LeaderAccountName = leader, BracketMode = BracketMode.Off, Followers = followers
 			};
-			typeof(TradeCopierController).GetField("config", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Controller, config);
+			ConfigField.SetValue(Controller, config);
 			Call("RefreshAccounts");
 			Call("ReconcileSubscriptions", true);
 			return config;
@@ -101,8 +104,7 @@ namespace TorveTia.Tests
 		}
 
 		/// <summary>The configuration the controller holds, not a copy.</summary>
-		public TradeCopierConfig Config =>
-			(TradeCopierConfig)typeof(TradeCopierController).GetField("config", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Controller);
+		public TradeCopierConfig Config => (TradeCopierConfig)ConfigField.GetValue(Controller);
 
 		public static List<Order> Working(Account account) =>
 			account.Orders.Where(o => o.OrderState == OrderState.Working).ToList();

@@ -1217,7 +1217,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             if (IsExplicitCloseOrderName(order.Name))
                 return true;
 
-            if (order.OrderAction == OrderAction.BuyToCover || order.OrderAction == OrderAction.SellShort)
+            if (order.OrderAction == OrderAction.BuyToCover || order.OrderAction == OrderAction.Sell)
                 return true;
 
             int current = GetSignedPosition(subscribedLeader, order.Instrument);

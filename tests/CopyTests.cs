@@ -35,6 +35,11 @@ namespace TorveTia.Tests
 				rig.Call("HandleLeaderCancel", order.OrderId);
 				Assert.Equal(OrderState.Cancelled, copyOne.OrderState);
 				Assert.Equal(OrderState.Cancelled, copyTwo.OrderState);
+
+				// A short entry on flat followers opens their shorts, sized like any entry.
+				rig.Copy(Rig.Place(leader, OrderAction.SellShort, OrderType.Market, 2, "NQ 03-27"));
+				Assert.Equal(new[] { "SellShort x2", "SellShort x4" },
+					new[] { one, two }.Select(a => Assert.Single(Rig.Working(a))).Select(o => o.OrderAction + " x" + o.Quantity));
 			}
 		}
 

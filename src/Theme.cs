@@ -329,11 +329,11 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             style.Setters.Add(new Setter(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center));
             style.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, align));
             style.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
-            // The tooltip uses the same path and format as the cell, so text cut off by the
-            // ellipsis can still be read in full on hover.
-            style.Setters.Add(new Setter(TextBlock.ToolTipProperty, new System.Windows.Data.Binding(path)
+            // The tooltip shows the cell's own formatted text, so text cut off by the ellipsis can
+            // still be read in full on hover.
+            style.Setters.Add(new Setter(TextBlock.ToolTipProperty, new System.Windows.Data.Binding("Text")
             {
-                StringFormat = format,
+                RelativeSource = System.Windows.Data.RelativeSource.Self,
             }));
             if (foregroundPath != null)
             {

@@ -1107,8 +1107,15 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
                 var cfg = TradeCopierProfiles.Load(name);
                 if (cfg == null) { Warn("That profile could not be read."); return; }
                 // Forced off so loading a profile never starts live copying. The user must Save &
-                // Apply or Arm afterwards.
+                // Apply or Arm afterwards. A copier that is armed now is disarmed with it, so the
+                // controller stops copying as the window shows.
                 cfg.Enabled = false;
+                if (armed)
+                {
+                    var live = TradeCopierController.Instance.GetConfigCopy();
+                    live.Enabled = false;
+                    TradeCopierController.Instance.ApplyConfig(live);
+                }
                 ApplyConfigToUi(cfg);
                 Inform(string.Format("Profile '{0}' loaded. Review the table, then Save & Apply or Arm.", name));
             }

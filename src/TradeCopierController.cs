@@ -621,8 +621,8 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
                         Log("Leader: " + DescribeOrder(order));
 
                     // The leader position is remembered on every event so a Close that arrives
-                    // after the leader is already flat can still be recognised.
-                    RememberLeaderPosition(order.Instrument);
+                    // after the leader is already flat can still be recognised; a fill forgets it.
+                    RememberLeaderPosition(order.Instrument, IsTerminalFilledState(order.OrderState));
 
                     // ----- ATM attached TP/SL children (never copied) -----
                     if (IsAtmChildOrderName(order.Name))
@@ -821,7 +821,8 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             }
 
             // A link means this follower already got a copy of this leader order; only a changed
-            // signature with SyncModifications on produces a Modify.
+            // signature with SyncModifications on produces a Modify, and only while the copy has
+            // not filled.
             FollowerOrderLink existingLink = GetLink(leaderOrderId, follower.AccountName);
             bool hasExistingLink = existingLink != null;
 
@@ -831,6 +832,9 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
                     return null;
 
                 if (string.Equals(existingLink.Signature, signature, StringComparison.Ordinal))
+                    return null;
+
+                if (IsTerminalFilledState(existingLink.FollowerOrder.OrderState))
                     return null;
             }
 
@@ -1251,8 +1255,9 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
         }
 
         // Remember the last signed leader position on an instrument so that we can still
-        // translate a CLOSE event that fires after the leader is already flat.
-        private void RememberLeaderPosition(Instrument instrument)
+        // translate a CLOSE event that fires after the leader is already flat. A filled order
+        // ends that wait, so a later entry placed while flat is not taken for a close.
+        private void RememberLeaderPosition(Instrument instrument, bool filled)
         {
             if (subscribedLeader == null || instrument == null)
                 return;
@@ -1262,7 +1267,9 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
                 return;
 
             int current = GetSignedPosition(subscribedLeader, instrument);
-            if (current != 0)
+            if (filled)
+                lastLeaderSignedByInstrument.Remove(key);
+            else if (current != 0)
                 lastLeaderSignedByInstrument[key] = current;
         }
 
@@ -2145,8 +2152,13 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
         {
             string instrument = followerEntry.Instrument.FullName;
 
+            // Legs are captured on the leader's contract, so each is taken through the
+            // follower's instrument map before it is matched to the entry's contract.
+            FollowerConfig follower = config.Followers?.FirstOrDefault(f => f != null &&
+                string.Equals(f.AccountName, followerEntry.Account.DisplayName, StringComparison.OrdinalIgnoreCase));
             var legs = exitLegsByOrderId.Values
-                .Where(l => string.Equals(l.InstrumentFullName, instrument, StringComparison.OrdinalIgnoreCase))
+                .Where(l => TryResolveFollowerInstrument(follower, Instrument.GetInstrument(l.InstrumentFullName, false), out Instrument mapped, out _)
+                            && string.Equals(mapped.FullName, instrument, StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
             if (legs.Count == 0)

@@ -388,10 +388,10 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
         static double ParseDouble(string text, double fallback)
         {
             double value;
-            // Tries invariant culture first so "1.5" always parses; current culture is the second
-            // chance for input like "1,5". NumberStyles.Any also allows thousands separators and
-            // currency symbols.
-            if (double.TryParse((text ?? string.Empty).Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            // Tries invariant culture first so "1.5" always parses; it takes no thousands
+            // separator, so input like "1,5" gets its second chance in the current culture, where
+            // NumberStyles.Any also allows thousands separators and currency symbols.
+            if (double.TryParse((text ?? string.Empty).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 return value;
             if (double.TryParse((text ?? string.Empty).Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out value))
                 return value;

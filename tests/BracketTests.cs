@@ -95,7 +95,11 @@ namespace TorveTia.Tests
 			{
 				var leader = Rig.AddAccount("Lead");
 				var follower = Rig.AddAccount("F1");
-				rig.Arm("Lead", Rig.Follower("F1")).BracketMode = BracketMode.MirrorLeaderOnFill;
+				var mapped = Rig.AddAccount("F2");
+				Rig.Contract("MES 03-27");
+				var micro = Rig.Follower("F2");
+				micro.InstrumentMap = "ES=MES";
+				rig.Arm("Lead", Rig.Follower("F1"), micro).BracketMode = BracketMode.MirrorLeaderOnFill;
 				rig.Call("CaptureExitLeg", Rig.Place(leader, OrderAction.Sell, OrderType.Limit, 2, "ES 03-27", limit: 5100, name: "Target1"));
 				rig.Call("CaptureExitLeg", Rig.Place(leader, OrderAction.Sell, OrderType.StopMarket, 2, "ES 03-27", stop: 4900, name: "Stop1"));
 				Assert.Contains(rig.Log, l => l.Contains("Bracket ready for ES 03-27: TP 5100, SL 4900."));
@@ -113,6 +117,9 @@ namespace TorveTia.Tests
 				Assert.All(legs, l => Assert.Equal(new object[] { OrderAction.Sell, 2, "TaldetoCopyExit_" + entry.OrderId, legs[0].Oco },
 					new object[] { l.OrderAction, l.Quantity, l.Name, l.Oco }));
 				Assert.StartsWith("TCB_", legs[0].Oco);
+				// A mapped follower's entry takes the legs captured on the leader's contract.
+				mapped.SetOrderState(Assert.Single(mapped.Orders), OrderState.Filled);
+				Assert.Equal(new[] { "MES 03-27", "MES 03-27" }, Rig.Working(mapped).Select(l => l.Instrument.FullName));
 
 				rig.Copy(Rig.Place(leader, OrderAction.Buy, OrderType.Market, 1, "NQ 03-27"));
 				var other = follower.Orders.Last();

@@ -173,6 +173,13 @@ namespace TorveTia.Tests
 				Assert.Equal(2, Assert.Single(Rig.Working(small)).Quantity);
 				Assert.Empty(flat.Orders);
 				Assert.EndsWith("Skipped close — follower already flat", rig.LastAction("Flat"));
+
+				// The leader's close fills and leaves it flat, so its next short entry is no close.
+				rig.Call("RememberLeaderPosition", Rig.Contract("ES 03-27"), false);
+				leader.Positions.Clear();
+				rig.Call("RememberLeaderPosition", Rig.Contract("ES 03-27"), true);
+				rig.Copy(Rig.Place(leader, OrderAction.SellShort, OrderType.Market, 1, "ES 03-27"));
+				Assert.Equal(OrderAction.SellShort, Assert.Single(Rig.Working(flat)).OrderAction);
 			}
 		}
 
@@ -198,6 +205,13 @@ namespace TorveTia.Tests
 				order.LimitPrice = 4980;
 				Assert.Empty(rig.Copy(order));
 				Assert.Equal(4990, Assert.Single(Rig.Working(follower)).LimitPrice);
+
+				// A copy that has filled is not replaced when the leader's order changes again.
+				follower.SetOrderState(Rig.Working(follower)[0], OrderState.Filled);
+				config.SyncModifications = true;
+				order.LimitPrice = 4970;
+				Assert.Empty(rig.Copy(order));
+				Assert.Empty(Rig.Working(follower));
 			}
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -70,6 +71,14 @@ namespace TorveTia.Tests
 			row.AccountName = FollowerRow.NoneAccount;
 			back = row.ToConfig();
 			Assert.Equal(new object[] { 1.0, 0, 1250.0, "", false }, new object[] { back.Multiplier, back.MaxQuantity, back.MaxLoss, back.AccountName, back.Enabled });
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				row.Multiplier = "1,5";
+				Assert.Equal(1.5, row.ToConfig().Multiplier);
+			}
+			finally { CultureInfo.CurrentCulture = culture; }
 
 			row.ManualLock = false;
 			row.ApplyTelemetry(new FollowerTelemetry { Status = "Risk lock", Connection = "Connected", SessionPnl = -5, RiskLocked = true });

@@ -99,7 +99,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             // Exactly twenty slots are created once and never added or removed. Config follower
             // entries map to slots by index, and slots beyond the config length load a default
             // FollowerConfig.
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < TradeCopierConfig.MaxFollowerSlots; i++)
                 followerRows.Add(new FollowerRow(i + 1));
 
             Content = BuildContent();
@@ -685,7 +685,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             atmTemplateCombo.ItemsSource = names;
             // A blank saved name falls back to the bundled default template that the hint text
             // refers to.
-            string pick = string.IsNullOrWhiteSpace(selectedName) ? "TaldetoCopy_50_100" : selectedName;
+            string pick = string.IsNullOrWhiteSpace(selectedName) ? TradeCopierConfig.DefaultAtmTemplateName : selectedName;
             if (names.Contains(pick, StringComparer.OrdinalIgnoreCase))
                 atmTemplateCombo.SelectedItem = names.First(n => string.Equals(n, pick, StringComparison.OrdinalIgnoreCase));
             else
@@ -763,9 +763,9 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             if (!string.IsNullOrWhiteSpace(selectedLeader) && known.Contains(selectedLeader, StringComparer.OrdinalIgnoreCase))
                 leaderCombo.SelectedItem = selectedLeader;
 
-            // "(none)" is always the first follower option and marks an empty slot. HasAccount
-            // presumably treats it as no account.
-            var followerOptions = new List<string> { "(none)" };
+            // NoneAccount is always the first follower option and marks an empty slot, which
+            // HasAccount treats as no account.
+            var followerOptions = new List<string> { FollowerRow.NoneAccount };
             followerOptions.AddRange(known);
             foreach (var row in followerRows)
             {
@@ -773,9 +773,9 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
                 // Each row gets its own copy of the options, so rows never share one mutable list.
                 row.AccountOptions = followerOptions.ToList();
                 // A row keeps its account only if the account is still among the options.
-                // Otherwise it falls back to "(none)".
+                // Otherwise it falls back to NoneAccount.
                 row.AccountName = !string.IsNullOrWhiteSpace(keep) && followerOptions.Contains(keep, StringComparer.OrdinalIgnoreCase)
-                    ? keep : "(none)";
+                    ? keep : FollowerRow.NoneAccount;
             }
         }
 

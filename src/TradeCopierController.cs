@@ -261,8 +261,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
         private bool UsesAtmTemplate()
         {
             return config != null &&
-                   (config.BracketMode == BracketMode.AtmTemplate || config.BracketMode == BracketMode.AtmTicks ||
-                    config.BracketMode == BracketMode.AtmTemplate);
+                   (config.BracketMode == BracketMode.AtmTemplate || config.BracketMode == BracketMode.AtmTicks);
         }
 
         private void EnsureAtmTemplateReady()
@@ -293,8 +292,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             if (config == null)
                 return null;
 
-            if (follower != null && !string.IsNullOrWhiteSpace(follower.AtmTemplateName) &&
-                (UsesAtmTemplate() || config.BracketMode == BracketMode.AtmTicks))
+            if (follower != null && !string.IsNullOrWhiteSpace(follower.AtmTemplateName) && UsesAtmTemplate())
             {
                 return follower.AtmTemplateName.Trim();
             }
@@ -365,18 +363,16 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
 
         public static TradeCopierConfig CreateDefaultConfig()
         {
-            var config = new TradeCopierConfig
+            return new TradeCopierConfig
             {
                 Enabled = false,
                 LeaderAccountName = string.Empty,
-                Followers = Enumerable.Range(0, 20).Select(_ => new FollowerConfig
+                Followers = Enumerable.Range(0, TradeCopierConfig.MaxFollowerSlots).Select(_ => new FollowerConfig
                 {
                     AccountName = string.Empty,
                     Enabled = false
                 }).ToArray()
             };
-
-            return config;
         }
 
         private string GetConfigPath()
@@ -971,9 +967,8 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
                             StringComparison.OrdinalIgnoreCase)
                             ? string.Empty
                             : " as " + followerSym;
-                        string drySummary = $"[DRY RUN] would copy {pending.LeaderOrder.OrderAction} {pending.LeaderOrder.OrderType} x{pending.Quantity} " +
-                                            $"{pending.LeaderOrder.Instrument?.FullName}{mappedNote} {DescribePrice(pending.LeaderOrder)} -> {followerAccount.DisplayName}";
-                        Log(drySummary);
+                        Log($"[DRY RUN] would copy {pending.LeaderOrder.OrderAction} {pending.LeaderOrder.OrderType} x{pending.Quantity} " +
+                            $"{pending.LeaderOrder.Instrument?.FullName}{mappedNote} {DescribePrice(pending.LeaderOrder)} -> {followerAccount.DisplayName}");
                         SetFollowerAction(pending.Follower.AccountName, $"[DRY RUN] {pending.LeaderOrder.OrderAction} x{pending.Quantity} {InstrumentRoot(pending.FollowerInstrument ?? pending.LeaderOrder.Instrument)}");
                     }
                     return;
@@ -1169,8 +1164,7 @@ namespace NinjaTrader.NinjaScript.AddOns.TorveTia
             if (follower.MaxNetPosition <= 0)
                 return quantity;
 
-            bool reducesExposure = ReducesExposure(leaderOrder.OrderAction, signedPosition);
-            if (reducesExposure)
+            if (ReducesExposure(leaderOrder.OrderAction, signedPosition))
                 return quantity;
 
             int currentAbs = Math.Abs(signedPosition);
